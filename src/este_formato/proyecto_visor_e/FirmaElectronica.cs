@@ -1,0 +1,481 @@
+using System;
+using System.IO;
+using System.Security;
+using System.Xml;
+using System.Text;
+using System.Security.Cryptography;
+using System.Security.Cryptography.Xml;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Pkcs;
+using CAPICOM;
+using AEATFACTLib;
+using eVisor.RN;
+using Sage.PadesSigner;
+
+
+using System.Xml.Serialization;
+using System.Xml.XPath;
+using System.Xml.Xsl;
+namespace eVisor.RN
+{
+	/// <summary>
+	/// Descripción breve de FirmaElectronica.
+    /// 
+	/// </summary>
+    public class CFirmaElectronica
+    {
+        public CFirmaElectronica()
+        {
+        }
+
+
+        public datosFirma VerificarDocumento(string fileName, ref string outString, string pathInicial)
+        {
+
+            string extension=Path.GetExtension(fileName).ToUpper();
+            XmlDocument docXml=null;
+            datosFirma retorno = new datosFirma();
+            retorno.ficheroXsl = "";
+            pdfSignedData detalles = null;
+            switch (extension)
+            {
+
+                #region Documentos pdf
+                #region pdf
+            	case ".PDF":
+                    PadesSignerHelper p = new PadesSignerHelper();
+                    try
+                    {
+                        p.VerifyPdf(fileName, out detalles);
+                    }
+                    catch { throw new Exception("No se ha podido verificar la firma del documento."); }
+                    break;
+                #endregion
+                #region firma en formato fit64
+                case ".F64":
+                    #region "FIT - F64"
+					docXml = new XmlDocument();
+					docXml.PreserveWhitespace=true;
+                    try
+                    {
+                        AeatFactCtlClass AeatFactCtl = new AeatFactCtlClass();
+                        
+                        //abrir fichero y leerlo
+                        StreamReader sr= File.OpenText(fileName);
+                        //leer todo el fichero
+                        string mitexto=sr.ReadToEnd();
+
+                        //obtener lo que contiene las etiquetas
+                        string ficheroFirmaBased64="";
+                        string ficheroDatosBased64="";
+                        string nombreFicheroXml="";
+                        string rutaBase=outString;
+                        try
+                        {
+                            outString=outString + GetEtiqueta(mitexto,"NOMFIC").Trim();
+                            ficheroFirmaBased64=GetEtiqueta(mitexto,"FIRB64");
+                            ficheroDatosBased64=GetEtiqueta(mitexto,"FACB64");
+                            nombreFicheroXml=GetEtiqueta(mitexto,"XSLMSK");
+                        }
+                        catch
+                        {
+                            throw new Exception("Formato de fichero firma no reconocido.\nNo se encuentra la etiqueta.");
+                        }
+                        if (!EstaDentroDeCarpeta(rutaBase, outString))
+                        {
+                            throw new Exception("El nombre del fichero firmado no es válido.");
+                        }
+
+				        //verificar con la dll del AEAT
+                        string r=AeatFactCtl.VERIFICA(fileName,outString);
+                        if (r.Substring(0,2)!="00")
+                        {
+                            retorno.validacion="El documento NO se ha podido validar. El formato está obsoleto.";
+                        }
+                        else
+                        {
+                            retorno.validacion = r.Substring(2, r.Length-2);
+                        }
+
+				        //crear el documento xml
+				        byte[] bytes=Convert.FromBase64String(ficheroDatosBased64);
+				        byte[] bytes2=Convert.FromBase64String(ficheroFirmaBased64);
+				        string cadena2= Encoding.Default.GetString(bytes);
+
+				        string nomFichero= Encoding.Default.GetString(bytes);
+				        FileStream fs=File.OpenWrite(outString);
+				        fs.Write(bytes,0,bytes.Length);
+				        fs.Close();
+				        //si en el fichero viene el fichero de conversion
+				        if (nombreFicheroXml!="")
+				        {
+                            //escribirlo en fichero
+					        byte []xsl=Encoding.Default.GetBytes(nombreFicheroXml);
+
+                            retorno.ficheroXsl = Path.ChangeExtension(outString, "xsl");
+                            FileStream xslFile = File.OpenWrite(retorno.ficheroXsl);
+					        xslFile.Write(xsl,0,xsl.Length);
+					        xslFile.Close();
+				        }
+
+                        // Obtenemos la huella digital de los datos.
+				        SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
+                        byte[] HuellaDigitalCalculada = sha1.ComputeHash(bytes);
+						         
+						        string cadena="";
+				        for(int i=0;i<HuellaDigitalCalculada.Length;i++)
+                        {
+                            cadena = cadena + HuellaDigitalCalculada[i].ToString("X2");
+                        }
+
+
+				        byte[] titulo= Encoding.Default.GetBytes(cadena.ToUpper());
+
+				        ContentInfo miContenido= new ContentInfo(titulo);
+
+				        SignedCms firma= new SignedCms(miContenido, true);
+                        try
+                        {
+                            //decodificar la firma
+					        firma.Decode(bytes2);
+					        SignerInfo firmante= firma.SignerInfos[0];
+					        System.Security.Cryptography.X509Certificates.X509Certificate2 certificado=firmante.Certificate;
+					        retorno.emisor=certificado.GetIssuerName();
+					        retorno.numeroSerie=certificado.GetSerialNumberString();
+					        retorno.nombreDescriptivo=certificado.Subject;
+					        retorno.huellaDigital=certificado.Thumbprint;
+					        retorno.validoDesde=certificado.GetEffectiveDateString();
+					        retorno.validoHasta=certificado.GetExpirationDateString();
+					        retorno.version=firmante.Version.ToString();
+					        foreach (CryptographicAttributeObject atributo in firmante.SignedAttributes)
+					        {
+						        if (atributo.Oid.FriendlyName.ToUpper()=="HORA DE FIRMA")
+						        {
+							        retorno.fechaHoraFirma=((System.Security.Cryptography.Pkcs.Pkcs9SigningTime)atributo.Values[0]).SigningTime.ToString();
+						        }
+					        }
+                        }
+				        catch (CryptographicException e)
+				        {						
+					        string mensaje="La verificación de firma ha fallado. ";
+					        mensaje=mensaje + e.Message;
+					        retorno.validacion=mensaje;
+					        string mensaje2="Se ha producido un error al verificar la firma.\nNo es posible leer los datos del certificado.\n";
+					        throw new Exception(mensaje2+e.Message);
+				        }
+                    }
+                    catch (SystemException e)
+                    {
+                        throw new Exception(e.Message);
+                    }
+				    break;
+                    #endregion
+                #endregion
+                #region Firma en formato lci
+                case ".LCF":
+                    #region "Logic Control - LCF"
+                    docXml = new XmlDocument();
+                    docXml.PreserveWhitespace = true;
+                    try
+                    {
+                        //abrir fichero y leerlo
+                        StreamReader sr = File.OpenText(fileName);
+						
+
+                        //leer todo el fichero
+                        string mitexto = sr.ReadToEnd();
+
+                        //obtener lo que contiene las etiquetas
+                        string ficheroFirmaBased64 = "";
+                        string ficheroDatosBased64 = "";
+                        string nombreFicheroXml = "";
+                        string rutaBase = outString;
+                        try
+                        {
+                            outString = outString + GetEtiqueta(mitexto, "NOMFIC").Trim();
+                            ficheroFirmaBased64 = GetEtiqueta(mitexto, "FIRB64");
+                            ficheroDatosBased64 = GetEtiqueta(mitexto, "FACB64");
+                            nombreFicheroXml = GetEtiqueta(mitexto, "XSLMSK");
+                        }
+                        catch
+                        {
+                            throw new Exception("Formato de fichero firma no reconocido.\nNo se encuentra la etiqueta.");
+                        }
+                        if (!EstaDentroDeCarpeta(rutaBase, outString))
+                        {
+                            throw new Exception("El nombre del fichero firmado no es válido.");
+                        }
+
+                        //crear el documento xml
+                        byte[] bytes2 = Convert.FromBase64String(ficheroDatosBased64);
+                        string cadena2 = Encoding.Default.GetString(bytes2);
+
+                        FileStream fs = File.OpenWrite(outString);
+                        fs.Write(bytes2, 0, bytes2.Length);
+                        fs.Close();
+                        //si en el fichero viene el fichero de conversion
+                        if (nombreFicheroXml != "")
+                        {
+                            byte[] xsl = Encoding.Default.GetBytes(nombreFicheroXml);
+                            retorno.ficheroXsl = Path.ChangeExtension(outString, "xsl");
+                            FileStream xslFile = File.OpenWrite(retorno.ficheroXsl);
+                            xslFile.Write(xsl, 0, xsl.Length);
+                            xslFile.Close();
+                        }
+
+                        CAPICOM.SignedData un_objeto_sd = new CAPICOM.SignedDataClass();
+                        try
+                        {
+                            un_objeto_sd.Content = cadena2;
+                            //verificar firma (sin abrir ventanas de usuario)
+                            un_objeto_sd.Verify(ficheroFirmaBased64, true, CAPICOM.CAPICOM_SIGNED_DATA_VERIFY_FLAG.CAPICOM_VERIFY_SIGNATURE_AND_CERTIFICATE);
+
+                            retorno.validacion = "Verificación de firma correcta";
+                        }
+                        catch (Exception ex)
+                        {
+                            string mensaje = "La verificación de firma ha fallado. ";
+                            mensaje = mensaje + ex.Message;
+                            retorno.validacion = mensaje;
+
+                            un_objeto_sd = new CAPICOM.SignedDataClass();
+                            un_objeto_sd.Content = cadena2;
+                            //verificar firma (sin abrir ventanas de usuario)
+                            try
+                            {
+                                un_objeto_sd.Verify(ficheroFirmaBased64, true, CAPICOM.CAPICOM_SIGNED_DATA_VERIFY_FLAG.CAPICOM_VERIFY_SIGNATURE_ONLY);
+                            }
+                            catch (Exception e)
+                            {
+                                string mensaje2 = "Se ha producido un error al verificar la firma.\nNo es posible leer los datos del certificado.\n";
+                                throw new Exception(mensaje2 + e.Message);
+                            }
+                        }
+
+                        foreach (CAPICOM.Certificate certificado in un_objeto_sd.Certificates)
+                        {
+                            //obtener datos certificado del firmante
+                            retorno.emisor = certificado.IssuerName;
+                            retorno.numeroSerie = certificado.SerialNumber;
+                            retorno.nombreDescriptivo = certificado.SubjectName;
+                            retorno.huellaDigital = certificado.Thumbprint;
+                            retorno.validoDesde = certificado.ValidFromDate.ToString();
+                            retorno.validoHasta = certificado.ValidToDate.ToString();
+                            retorno.version = certificado.Version.ToString();
+							//Obtener fecha de la firma
+                            foreach (CAPICOM.Signer firmante in un_objeto_sd.Signers)
+                            {
+                                foreach (CAPICOM.Attribute atributo in firmante.AuthenticatedAttributes)
+                                {
+                                    retorno.fechaHoraFirma = atributo.Value.ToString();
+                                }
+                            }
+                        }
+                    }
+                    catch (SystemException e)
+                    {
+                        throw new Exception(e.Message);
+                    }
+                    #endregion
+                    break;
+                #endregion
+                #region Firmas en formato Xfase
+                case ".XSIG":
+                case ".XML":
+                    #region Xades
+                    //Comprobar si la firma es un Xades
+                    try
+                    {
+                        docXml = new XmlDocument();
+                        XmlNamespaceManager xnm = null;
+                        docXml.PreserveWhitespace = true;
+                        //cargar xml del documento
+                        docXml.Load(fileName);
+                        xnm = new XmlNamespaceManager(docXml.NameTable);
+                        docXml.DocumentElement.GetNamespaceOfPrefix("ds");
+                        xnm.AddNamespace("ds", docXml.DocumentElement.GetNamespaceOfPrefix("ds"));
+                        xnm.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
+                        //Si es una firma
+                        XmlNode mydoc = docXml.DocumentElement.SelectSingleNode("ds:Signature", xnm);
+                        if (mydoc != null)
+                        {
+                            try
+                            {
+                                Sage.ES.ERP.SignXAdES.ISignXAdES VerificarFirma = new Sage.ES.ERP.SignXAdES.SignXAdES();
+                                VerificarFirma.InputFile = fileName;
+                                VerificarFirma.ValidateExt();
+                                if (String.IsNullOrEmpty(VerificarFirma.ErrorDescription))
+                                {
+                                    string xinzo_path = VerificarFirma.OutputFile;
+                                    XmlDocument datos = new XmlDocument();
+                                    datos.Load(xinzo_path);
+                                    
+                                    retorno.emisor = datos.DocumentElement.GetAttribute("emisor").ToString();
+                                    retorno.fechaHoraFirma = datos.DocumentElement.GetAttribute("fecha_firma").ToString();
+                                    retorno.validoDesde = datos.DocumentElement.GetAttribute("fecha_valido_desde").ToString();
+                                    retorno.validoHasta = datos.DocumentElement.GetAttribute("fecha_valido_hasta").ToString();
+                                    retorno.numeroSerie = datos.DocumentElement.GetAttribute("numero_serie").ToString();
+                                    retorno.nombreDescriptivo = datos.DocumentElement.GetAttribute("sujeto").ToString();
+                                    retorno.validacion = "El documento es una firma XAdES-EPES válida";
+									System.IO.File.Delete(xinzo_path);
+                                }
+                                else
+                                {
+                                    retorno.validacion = "La firma del documento no es válida. Motivo: " + VerificarFirma.ErrorDescription;
+                                }
+
+                                outString = fileName;
+                            }
+                            catch
+                            {
+                                string mensaje = "La verificación de firma ha fallado. ";
+                                retorno.validacion = mensaje;
+                                string mensaje2 = "Se ha producido un error al verificar la firma.\nNo es posible leer los datos del certificado.\n O el documento firmado ha sido modificado.\n";
+                                throw new Exception(mensaje2);
+                            }
+                        }
+                        else
+                        {
+                            retorno.validacion = "Verificación de firma no necesaria";
+                            outString = "";
+                        }
+                    }
+                    catch (SystemException e)
+                    {
+                        throw new Exception(e.Message);
+                    }
+                    #endregion
+                    break;
+                    #endregion
+                #endregion
+                default:
+                    break;
+
+            }
+
+            if (extension == ".PDF")
+            {
+                if (detalles.emisor == null)
+                {
+                    retorno.validacion = "Verificación de firma no necesaria";
+                }
+                else
+                {
+                    retorno.emisor = detalles.emisor;
+                    retorno.fechaHoraFirma = detalles.fechaHoraFirma;
+                    retorno.ficheroXsl = "";
+                    retorno.huellaDigital = detalles.huellaDigital;
+                    retorno.nombreDescriptivo = detalles.nombreDescriptivo;
+                    retorno.nombreFicheroFirmado = detalles.nombreFicheroFirmado;
+                    retorno.numeroSerie = detalles.numeroSerie;
+                    retorno.tamañoFicheroFirmado = detalles.tamañoFicheroFirmado;
+                    retorno.validacion = detalles.validacion;
+                    retorno.validoDesde = detalles.validoDesde;
+                    retorno.validoHasta = detalles.validoHasta;
+                    retorno.version = detalles.version;
+                }
+                outString = fileName;
+
+            }
+			if (retorno.validacion=="Verificación de firma no necesaria")
+			{
+				retorno.nombreFicheroFirmado="";
+				retorno.tamañoFicheroFirmado="";
+			}
+			else
+			{
+				//Nombre del fichero firmado
+				retorno.nombreFicheroFirmado=Path.GetFileName(outString);
+                FileInfo variable = new FileInfo(outString);
+                retorno.tamañoFicheroFirmado = variable.Length.ToString();
+			}
+                            
+            return retorno;
+        }
+
+        #region "Métodos utilizados"
+        //funciones utilizadas
+        private static bool EstaDentroDeCarpeta(string rutaBase, string ruta)
+        {
+            string carpeta = Path.GetDirectoryName(Path.GetFullPath(rutaBase + "x"));
+            carpeta = carpeta.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(ruta).StartsWith(carpeta, StringComparison.OrdinalIgnoreCase);
+        }
+        private string GetEtiqueta(string cadena,string etiqueta)
+        {
+            string myetiquetainicio="<"+etiqueta+">";
+            string etiquetaCierre="</"+etiqueta+">";
+            int lenInicio = myetiquetainicio.Length + 2;
+            int lenFinal= etiquetaCierre.Length;
+            int inicio=cadena.IndexOf(myetiquetainicio);
+            if (inicio==-1)
+            {
+                return "";
+            }
+            else
+            {
+                int inicio2=inicio+lenInicio;
+                int final=cadena.IndexOf(etiquetaCierre);
+                string texto2=cadena.Substring(inicio2,final-inicio2);
+				return texto2;
+            }
+        }
+        #endregion
+    }
+
+    public enum TipoFirma
+	{
+		SP = 0,
+		LOGIC_CONTROL = 1,
+		XAdES = 2,
+		NINGUNA = 3,
+		PDF = 4
+	}
+
+	public enum TipoDocumento
+	{
+		XML_UBL = 0,
+		PDF = 1,
+		XML = 2
+	}
+
+	public enum TipoDocumentoOrigen
+	{
+		FACTURA = 0,
+		ABONO = 1,
+		FACTURA_RECTIFICATIVA = 3,
+		DOCUMENTO = 4
+	}
+
+	public enum TipoFormatoXML
+	{
+		UBL = 0,
+		AEAT_3_0 = 1,
+		AEAT_3_1 = 2,
+		DESCONOCIDO = 3,
+		AEAT_3_2 = 4
+	}
+
+	public enum TipoRespuesta
+	{
+		Aceptar = 0,
+		Rechazar = 1,
+		Comentario = 2
+	}
+
+    public struct datosFirma
+    {
+        public string emisor;
+        public string numeroSerie;
+        public string nombreDescriptivo;
+        public string huellaDigital;
+        public string validoDesde;
+        public string validoHasta;
+        public string version;
+        public string fechaHoraFirma;
+        public string validacion;
+        public string nombreFicheroFirmado;
+        public string tamañoFicheroFirmado;
+        public string ficheroXsl;
+    }
+}
