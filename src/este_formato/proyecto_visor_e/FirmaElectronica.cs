@@ -149,7 +149,7 @@ namespace eVisor.RN
 					        retorno.version=firmante.Version.ToString();
 					        foreach (CryptographicAttributeObject atributo in firmante.SignedAttributes)
 					        {
-						        if (atributo.Oid.FriendlyName.ToUpper()=="HORA DE FIRMA")
+						        if (atributo.Oid.Value=="1.2.840.113549.1.9.5")
 						        {
 							        retorno.fechaHoraFirma=((System.Security.Cryptography.Pkcs.Pkcs9SigningTime)atributo.Values[0]).SigningTime.ToString();
 						        }

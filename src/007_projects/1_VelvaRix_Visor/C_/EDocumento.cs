@@ -228,22 +228,22 @@ namespace eVisor.RN
             switch (tipoFormatoXML)
             {
                 case TipoFormatoXML.AEAT_3_0:
-                    nameFileXsl += ".\\xsl\\FacturaeAEAT30.xsl";
+                    nameFileXsl = Path.Combine(nameFileXsl, "xsl", "FacturaeAEAT30.xsl");
                     break;
                 case TipoFormatoXML.AEAT_3_1:
-                    nameFileXsl += ".\\xsl\\FacturaeAEAT31.xsl";
+                    nameFileXsl = Path.Combine(nameFileXsl, "xsl", "FacturaeAEAT31.xsl");
                     break;
                 case TipoFormatoXML.AEAT_3_2:
-                    nameFileXsl += ".\\xsl\\FacturaeAEAT32.xsl";
+                    nameFileXsl = Path.Combine(nameFileXsl, "xsl", "FacturaeAEAT32.xsl");
                     break;
                 case TipoFormatoXML.UBL:
                     switch (tipoFirma)
                     {
                         case TipoFirma.SP:
-                            nameFileXsl += ".\\xsl\\eFactura.xsl";
+                            nameFileXsl = Path.Combine(nameFileXsl, "xsl", "eFactura.xsl");
                             break;
                         case TipoFirma.LOGIC_CONTROL:
-                            nameFileXsl += ".\\xsl\\eFacturaLC.xsl";
+                            nameFileXsl = Path.Combine(nameFileXsl, "xsl", "eFacturaLC.xsl");
                             break;
                     }
                     break;
@@ -567,7 +567,7 @@ namespace eVisor.RN
      
         public string FormatoFecha(string fecha)
         {
-            return fecha.Substring(fecha.Length - 2, 2) + "/" + fecha.Substring(6, 2) + "/" + fecha.Substring(1, 2);
+            return fecha.Substring(fecha.Length - 2, 2) + "/" + fecha.Substring(5, 2) + "/" + fecha.Substring(2, 2);
         }
 
         /// <summary>
