@@ -33,6 +33,9 @@ namespace eVisor.Tests
         {
             string salida = null;
             string f64 = Ayudas.F64(carpeta + "factura.F64", "facturaF64.xml", Ayudas.Facturae("3.2"));
+            // Un fichero más largo que quedó de otra vez no deja restos en el extraído
+            Directory.CreateDirectory(carpeta + "salida");
+            File.WriteAllText(carpeta + "salida" + Path.DirectorySeparatorChar + "facturaF64.xml", new string('x', 5000));
 
             datosFirma datos = Verificar(f64, ref salida);
 

@@ -17,6 +17,8 @@ namespace eVisor.Tests
         {
             string fichero = Ayudas.Carpeta() + "factura" + version + ".xml";
             File.WriteAllText(fichero, Ayudas.Facturae(version));
+            // Una página más larga que quedó de otra vez no deja restos
+            File.WriteAllText(Path.GetTempPath() + "factura" + version + "_sig.html", new string('x', 9000));
 
             Assert.Equal(0, Ayudas.Ejecutar(out string salida, fichero));
 
@@ -26,7 +28,9 @@ namespace eVisor.Tests
             {
                 Assert.Contains(dato, pagina);
             }
-            Assert.Contains("Verificación de firma no necesaria", Ayudas.Pagina(salida, "Firma: "));
+            string firma = Ayudas.Pagina(salida, "Firma: ");
+            Assert.Contains("Verificación de firma no necesaria", firma);
+            Assert.EndsWith("</html>", firma);
             Assert.True(File.Exists(fichero));
         }
 

@@ -103,7 +103,7 @@ namespace eVisor.RN
 				        string cadena2= Encoding.Default.GetString(bytes);
 
 				        string nomFichero= Encoding.Default.GetString(bytes);
-				        FileStream fs=File.OpenWrite(outString);
+				        FileStream fs=File.Create(outString);
 				        fs.Write(bytes,0,bytes.Length);
 				        fs.Close();
 				        //si en el fichero viene el fichero de conversion
@@ -113,7 +113,7 @@ namespace eVisor.RN
 					        byte []xsl=Encoding.Default.GetBytes(nombreFicheroXml);
 
                             retorno.ficheroXsl = Path.ChangeExtension(outString, "xsl");
-                            FileStream xslFile = File.OpenWrite(retorno.ficheroXsl);
+                            FileStream xslFile = File.Create(retorno.ficheroXsl);
 					        xslFile.Write(xsl,0,xsl.Length);
 					        xslFile.Close();
 				        }
@@ -210,7 +210,7 @@ namespace eVisor.RN
                         byte[] bytes2 = Convert.FromBase64String(ficheroDatosBased64);
                         string cadena2 = Encoding.Default.GetString(bytes2);
 
-                        FileStream fs = File.OpenWrite(outString);
+                        FileStream fs = File.Create(outString);
                         fs.Write(bytes2, 0, bytes2.Length);
                         fs.Close();
                         //si en el fichero viene el fichero de conversion
@@ -218,7 +218,7 @@ namespace eVisor.RN
                         {
                             byte[] xsl = Encoding.Default.GetBytes(nombreFicheroXml);
                             retorno.ficheroXsl = Path.ChangeExtension(outString, "xsl");
-                            FileStream xslFile = File.OpenWrite(retorno.ficheroXsl);
+                            FileStream xslFile = File.Create(retorno.ficheroXsl);
                             xslFile.Write(xsl, 0, xsl.Length);
                             xslFile.Close();
                         }

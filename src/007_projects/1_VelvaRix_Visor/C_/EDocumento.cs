@@ -629,7 +629,7 @@ namespace eVisor.RN
         public string GeneraFirmaHtml(datosFirma datosFirma)
         {
             this.nameFirmaHTML = System.IO.Path.GetTempPath() + System.IO.Path.GetFileNameWithoutExtension(this.nameFileSigned) + "_sig.html";
-            System.IO.FileStream archivo = System.IO.File.OpenWrite(this.nameFirmaHTML);
+            System.IO.FileStream archivo = System.IO.File.Create(this.nameFirmaHTML);
             string texto = "<!DOCTYPE HTML PUBLIC '-//W3C//DTD HTML 4.01 Transitional//EN'>";
             texto = texto + "<html>\n";
             texto = texto + "<head>\n";
