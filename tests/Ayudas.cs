@@ -86,6 +86,14 @@ namespace eVisor.Tests
         }
 
         /// <summary>
+        /// Cambia los datos (FACB64) de un fichero F64 o LCF sin volver a firmarlos
+        /// </summary>
+        public static void CambiarDatos(string ruta, string datos, string otros)
+        {
+            File.WriteAllText(ruta, File.ReadAllText(ruta).Replace(Convert.ToBase64String(Encoding.UTF8.GetBytes(datos)), Convert.ToBase64String(Encoding.UTF8.GetBytes(otros))));
+        }
+
+        /// <summary>
         /// F64: se firma el SHA-1 de los datos en hexadecimal y en mayúsculas
         /// </summary>
         public static string F64(string ruta, string nombre, string datos, string xsl = "")

@@ -69,7 +69,7 @@ namespace eVisor.Tests
         {
             string salida = null;
             string f64 = Ayudas.F64(carpeta + "factura.F64", "alterada.xml", Ayudas.Facturae("3.2"));
-            File.WriteAllText(f64, File.ReadAllText(f64).Replace(Convert.ToBase64String(Encoding.UTF8.GetBytes(Ayudas.Facturae("3.2"))), Convert.ToBase64String(Encoding.UTF8.GetBytes(Ayudas.Facturae("3.1")))));
+            Ayudas.CambiarDatos(f64, Ayudas.Facturae("3.2"), Ayudas.Facturae("3.1"));
 
             Assert.StartsWith("El documento NO se ha podido validar", Verificar(f64, ref salida).validacion);
         }
@@ -106,7 +106,7 @@ namespace eVisor.Tests
         {
             string salida = null;
             string lcf = Ayudas.Lcf(carpeta + "factura.LCF", "facturaLC.xml", Ayudas.Ubl("380"));
-            File.WriteAllText(lcf, File.ReadAllText(lcf).Replace(Convert.ToBase64String(Encoding.UTF8.GetBytes(Ayudas.Ubl("380"))), Convert.ToBase64String(Encoding.UTF8.GetBytes(Ayudas.Ubl("381")))));
+            Ayudas.CambiarDatos(lcf, Ayudas.Ubl("380"), Ayudas.Ubl("381"));
 
             Exception error = Assert.Throws<Exception>(() => Verificar(lcf, ref salida));
             Assert.StartsWith("Se ha producido un error al verificar la firma.", error.Message);
