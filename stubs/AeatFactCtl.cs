@@ -25,10 +25,6 @@ namespace AEATFACTLib
             string texto = File.ReadAllText(ficheroFirma);
             string datos = GetEtiqueta(texto, "FACB64");
             string firma = GetEtiqueta(texto, "FIRB64");
-            if (datos == "" || firma == "")
-            {
-                return "01Formato de fichero firma no reconocido.";
-            }
             byte[] huella = SHA1.HashData(Convert.FromBase64String(datos));
             SignedCms cms = new SignedCms(new ContentInfo(Encoding.ASCII.GetBytes(Convert.ToHexString(huella))), true);
             try
