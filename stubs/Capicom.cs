@@ -22,24 +22,17 @@ namespace CAPICOM
     {
         string Content { get; set; }
         void Verify(string SignedMessage, bool bDetached, CAPICOM_SIGNED_DATA_VERIFY_FLAG VerifyFlag);
-        List<Certificate> Certificates { get; }
         List<Signer> Signers { get; }
     }
 
     public class SignedDataClass : SignedData
     {
-        private List<Certificate> certificados = new List<Certificate>();
         private List<Signer> firmantes = new List<Signer>();
 
         /// <summary>
         /// Contenido firmado; como en CAPICOM, se firman los bytes UTF-16LE de la cadena
         /// </summary>
         public string Content { get; set; }
-
-        public List<Certificate> Certificates
-        {
-            get { return certificados; }
-        }
 
         public List<Signer> Signers
         {
@@ -53,10 +46,6 @@ namespace CAPICOM
         {
             SignedCms cms = new SignedCms(new ContentInfo(Encoding.Unicode.GetBytes(Content)), bDetached);
             cms.Decode(Convert.FromBase64String(SignedMessage));
-            foreach (X509Certificate2 certificado in cms.Certificates)
-            {
-                certificados.Add(new Certificate(certificado));
-            }
             foreach (SignerInfo firmante in cms.SignerInfos)
             {
                 firmantes.Add(new Signer(firmante));
@@ -87,7 +76,7 @@ namespace CAPICOM
     }
 
     /// <summary>
-    /// Firmante de un mensaje; sus atributos autenticados son la hora de la firma
+    /// Firmante de un mensaje: su certificado, y sus atributos autenticados, que son la hora de la firma
     /// </summary>
     public class Signer
     {
@@ -95,6 +84,7 @@ namespace CAPICOM
 
         public Signer(SignerInfo firmante)
         {
+            Certificate = new Certificate(firmante.Certificate);
             foreach (CryptographicAttributeObject atributo in firmante.SignedAttributes)
             {
                 if (atributo.Oid.Value == "1.2.840.113549.1.9.5")
@@ -104,6 +94,7 @@ namespace CAPICOM
             }
         }
 
+        public Certificate Certificate { get; private set; }
         public List<Attribute> AuthenticatedAttributes { get { return atributos; } }
     }
 

@@ -19,13 +19,23 @@ namespace eVisor.Tests
     /// </summary>
     public static class Ayudas
     {
-        public static readonly X509Certificate2 Certificado = CrearCertificado();
+        public static readonly X509Certificate2 Autoridad = CrearCertificado("CN=Autoridad de pruebas, OU=Servicios de certificación, O=Entidad de pruebas, C=ES", null);
+        public static readonly X509Certificate2 Certificado = CrearCertificado("CN=Vendedor de pruebas, O=Suministros Norte", Autoridad);
         public static readonly DateTime HoraFirma = new DateTime(2024, 3, 15, 10, 30, 0, DateTimeKind.Utc);
 
-        private static X509Certificate2 CrearCertificado()
+        /// <summary>
+        /// Certificado de la autoridad, autofirmado, o del vendedor, emitido por ella
+        /// </summary>
+        private static X509Certificate2 CrearCertificado(string nombre, X509Certificate2 autoridad)
         {
-            CertificateRequest peticion = new CertificateRequest("CN=Vendedor de pruebas, O=Suministros Norte", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            return peticion.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1));
+            RSA clave = RSA.Create(2048);
+            CertificateRequest peticion = new CertificateRequest(nombre, clave, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            if (autoridad == null)
+            {
+                peticion.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, false, 0, true));
+                return peticion.CreateSelfSigned(DateTimeOffset.Now.AddDays(-2), DateTimeOffset.Now.AddYears(2));
+            }
+            return peticion.Create(autoridad, DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(1), new byte[] { 1, 2, 3, 4 }).CopyWithPrivateKey(clave);
         }
 
         /// <summary>
@@ -58,13 +68,14 @@ namespace eVisor.Tests
         }
 
         /// <summary>
-        /// Firma PKCS#7 separada del contenido, con el certificado del firmante y la hora de la firma
+        /// Firma PKCS#7 separada del contenido, con el certificado del firmante, el de su autoridad y la hora de la firma
         /// </summary>
         public static byte[] FirmaCms(byte[] contenido)
         {
             SignedCms cms = new SignedCms(new ContentInfo(contenido), true);
             CmsSigner firmante = new CmsSigner(Certificado);
             firmante.IncludeOption = X509IncludeOption.EndCertOnly;
+            firmante.Certificates.Add(Autoridad);
             firmante.SignedAttributes.Add(new Pkcs9SigningTime(HoraFirma));
             cms.ComputeSignature(firmante);
             return cms.Encode();

@@ -22,7 +22,7 @@ namespace eVisor.Tests
 
         private static void DatosDelFirmante(datosFirma datos)
         {
-            Assert.Contains("CN=Vendedor de pruebas", datos.emisor);
+            Assert.Contains("CN=Autoridad de pruebas", datos.emisor);
             Assert.Equal(Ayudas.Certificado.SerialNumber, datos.numeroSerie);
             Assert.Equal(Ayudas.Certificado.Thumbprint, datos.huellaDigital);
             Assert.Equal(Ayudas.HoraFirma.ToString(), datos.fechaHoraFirma);

@@ -35,6 +35,21 @@ namespace eVisor.Tests
         }
 
         [Fact]
+        public void UblSinFirma_MuestraLaFactura()
+        {
+            string fichero = Ayudas.Carpeta() + "facturaUbl.xml";
+            File.WriteAllText(fichero, Ayudas.Ubl("380"));
+
+            Assert.Equal(0, Ayudas.Ejecutar(out string salida, fichero));
+
+            string pagina = Ayudas.Pagina(salida, "Documento: ");
+            foreach (string dato in new[] { "U-42", "Talleres Sur SA", "Arandelas", "36.30" })
+            {
+                Assert.Contains(dato, pagina);
+            }
+        }
+
+        [Fact]
         public void XmlQueNoEsFactura_SeRechazaConSuMensaje()
         {
             string fichero = Ayudas.Carpeta() + "pedido.xml";

@@ -252,8 +252,9 @@ namespace eVisor.RN
                             }
                         }
 
-                        foreach (CAPICOM.Certificate certificado in un_objeto_sd.Certificates)
+                        foreach (CAPICOM.Signer firmanteCertificado in un_objeto_sd.Signers)
                         {
+                            CAPICOM.Certificate certificado = firmanteCertificado.Certificate;
                             //obtener datos certificado del firmante
                             retorno.emisor = certificado.IssuerName;
                             retorno.numeroSerie = certificado.SerialNumber;

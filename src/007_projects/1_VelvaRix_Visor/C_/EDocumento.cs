@@ -240,6 +240,7 @@ namespace eVisor.RN
                     switch (tipoFirma)
                     {
                         case TipoFirma.SP:
+                        default:
                             nameFileXsl = Path.Combine(nameFileXsl, "xsl", "eFactura.xsl");
                             break;
                         case TipoFirma.LOGIC_CONTROL:
