@@ -19,6 +19,7 @@ namespace eVisor.Tests
     /// </summary>
     public static class Ayudas
     {
+        // Con el nombre más largo, el certificado de la autoridad va detrás del firmante en la firma PKCS#7
         public static readonly X509Certificate2 Autoridad = CrearCertificado("CN=Autoridad de pruebas, OU=Servicios de certificación, O=Entidad de pruebas, C=ES", null);
         public static readonly X509Certificate2 Certificado = CrearCertificado("CN=Vendedor de pruebas, O=Suministros Norte", Autoridad);
         public static readonly DateTime HoraFirma = new DateTime(2024, 3, 15, 10, 30, 0, DateTimeKind.Utc);
