@@ -43,10 +43,10 @@ namespace eVisor.RN
                 #region Documentos pdf
                 #region pdf
             	case ".PDF":
-                    PadesSignerHelper p = new PadesSignerHelper();
+                    PadesSignerHelper verificadorPdf = new PadesSignerHelper();
                     try
                     {
-                        p.VerifyPdf(fileName, out detalles);
+                        verificadorPdf.VerifyPdf(fileName, out detalles);
                     }
                     catch { throw new Exception("No se ha podido verificar la firma del documento."); }
                     break;
@@ -68,14 +68,14 @@ namespace eVisor.RN
                         //obtener lo que contiene las etiquetas
                         string ficheroFirmaBased64="";
                         string ficheroDatosBased64="";
-                        string nombreFicheroXml="";
+                        string hojaEstilo="";
                         string rutaBase=outString;
                         try
                         {
                             outString=outString + GetEtiqueta(mitexto,"NOMFIC").Trim();
                             ficheroFirmaBased64=GetEtiqueta(mitexto,"FIRB64");
                             ficheroDatosBased64=GetEtiqueta(mitexto,"FACB64");
-                            nombreFicheroXml=GetEtiqueta(mitexto,"XSLMSK");
+                            hojaEstilo=GetEtiqueta(mitexto,"XSLMSK");
                         }
                         catch
                         {
@@ -87,30 +87,30 @@ namespace eVisor.RN
                         }
 
 				        //verificar con la dll del AEAT
-                        string r=AeatFactCtl.VERIFICA(fileName,outString);
-                        if (r.Substring(0,2)!="00")
+                        string resultado=AeatFactCtl.VERIFICA(fileName,outString);
+                        if (resultado.Substring(0,2)!="00")
                         {
                             retorno.validacion="El documento NO se ha podido validar. El formato está obsoleto.";
                         }
                         else
                         {
-                            retorno.validacion = r.Substring(2, r.Length-2);
+                            retorno.validacion = resultado.Substring(2, resultado.Length-2);
                         }
 
 				        //crear el documento xml
 				        byte[] bytes=Convert.FromBase64String(ficheroDatosBased64);
-				        byte[] bytes2=Convert.FromBase64String(ficheroFirmaBased64);
-				        string cadena2= Encoding.Default.GetString(bytes);
+				        byte[] bytesFirma=Convert.FromBase64String(ficheroFirmaBased64);
+				        string textoDocumento= Encoding.Default.GetString(bytes);
 
 				        string nomFichero= Encoding.Default.GetString(bytes);
 				        FileStream fs=File.Create(outString);
 				        fs.Write(bytes,0,bytes.Length);
 				        fs.Close();
 				        //si en el fichero viene el fichero de conversion
-				        if (nombreFicheroXml!="")
+				        if (hojaEstilo!="")
 				        {
                             //escribirlo en fichero
-					        byte []xsl=Encoding.Default.GetBytes(nombreFicheroXml);
+					        byte []xsl=Encoding.Default.GetBytes(hojaEstilo);
 
                             retorno.ficheroXsl = Path.ChangeExtension(outString, "xsl");
                             FileStream xslFile = File.Create(retorno.ficheroXsl);
@@ -122,22 +122,22 @@ namespace eVisor.RN
 				        SHA1CryptoServiceProvider sha1 = new SHA1CryptoServiceProvider();
                         byte[] HuellaDigitalCalculada = sha1.ComputeHash(bytes);
 						         
-						        string cadena="";
+						        string huellaHexadecimal="";
 				        for(int i=0;i<HuellaDigitalCalculada.Length;i++)
                         {
-                            cadena = cadena + HuellaDigitalCalculada[i].ToString("X2");
+                            huellaHexadecimal = huellaHexadecimal + HuellaDigitalCalculada[i].ToString("X2");
                         }
 
 
-				        byte[] titulo= Encoding.Default.GetBytes(cadena.ToUpper());
+				        byte[] contenidoFirmado= Encoding.Default.GetBytes(huellaHexadecimal.ToUpper());
 
-				        ContentInfo miContenido= new ContentInfo(titulo);
+				        ContentInfo miContenido= new ContentInfo(contenidoFirmado);
 
 				        SignedCms firma= new SignedCms(miContenido, true);
                         try
                         {
                             //decodificar la firma
-					        firma.Decode(bytes2);
+					        firma.Decode(bytesFirma);
 					        SignerInfo firmante= firma.SignerInfos[0];
 					        System.Security.Cryptography.X509Certificates.X509Certificate2 certificado=firmante.Certificate;
 					        retorno.emisor=certificado.GetIssuerName();
@@ -188,14 +188,14 @@ namespace eVisor.RN
                         //obtener lo que contiene las etiquetas
                         string ficheroFirmaBased64 = "";
                         string ficheroDatosBased64 = "";
-                        string nombreFicheroXml = "";
+                        string hojaEstilo = "";
                         string rutaBase = outString;
                         try
                         {
                             outString = outString + GetEtiqueta(mitexto, "NOMFIC").Trim();
                             ficheroFirmaBased64 = GetEtiqueta(mitexto, "FIRB64");
                             ficheroDatosBased64 = GetEtiqueta(mitexto, "FACB64");
-                            nombreFicheroXml = GetEtiqueta(mitexto, "XSLMSK");
+                            hojaEstilo = GetEtiqueta(mitexto, "XSLMSK");
                         }
                         catch
                         {
@@ -207,28 +207,28 @@ namespace eVisor.RN
                         }
 
                         //crear el documento xml
-                        byte[] bytes2 = Convert.FromBase64String(ficheroDatosBased64);
-                        string cadena2 = Encoding.Default.GetString(bytes2);
+                        byte[] bytes = Convert.FromBase64String(ficheroDatosBased64);
+                        string textoDocumento = Encoding.Default.GetString(bytes);
 
                         FileStream fs = File.Create(outString);
-                        fs.Write(bytes2, 0, bytes2.Length);
+                        fs.Write(bytes, 0, bytes.Length);
                         fs.Close();
                         //si en el fichero viene el fichero de conversion
-                        if (nombreFicheroXml != "")
+                        if (hojaEstilo != "")
                         {
-                            byte[] xsl = Encoding.Default.GetBytes(nombreFicheroXml);
+                            byte[] xsl = Encoding.Default.GetBytes(hojaEstilo);
                             retorno.ficheroXsl = Path.ChangeExtension(outString, "xsl");
                             FileStream xslFile = File.Create(retorno.ficheroXsl);
                             xslFile.Write(xsl, 0, xsl.Length);
                             xslFile.Close();
                         }
 
-                        CAPICOM.SignedData un_objeto_sd = new CAPICOM.SignedDataClass();
+                        CAPICOM.SignedData datosFirmados = new CAPICOM.SignedDataClass();
                         try
                         {
-                            un_objeto_sd.Content = cadena2;
+                            datosFirmados.Content = textoDocumento;
                             //verificar firma (sin abrir ventanas de usuario)
-                            un_objeto_sd.Verify(ficheroFirmaBased64, true, CAPICOM.CAPICOM_SIGNED_DATA_VERIFY_FLAG.CAPICOM_VERIFY_SIGNATURE_AND_CERTIFICATE);
+                            datosFirmados.Verify(ficheroFirmaBased64, true, CAPICOM.CAPICOM_SIGNED_DATA_VERIFY_FLAG.CAPICOM_VERIFY_SIGNATURE_AND_CERTIFICATE);
 
                             retorno.validacion = "Verificación de firma correcta";
                         }
@@ -238,12 +238,12 @@ namespace eVisor.RN
                             mensaje = mensaje + ex.Message;
                             retorno.validacion = mensaje;
 
-                            un_objeto_sd = new CAPICOM.SignedDataClass();
-                            un_objeto_sd.Content = cadena2;
+                            datosFirmados = new CAPICOM.SignedDataClass();
+                            datosFirmados.Content = textoDocumento;
                             //verificar firma (sin abrir ventanas de usuario)
                             try
                             {
-                                un_objeto_sd.Verify(ficheroFirmaBased64, true, CAPICOM.CAPICOM_SIGNED_DATA_VERIFY_FLAG.CAPICOM_VERIFY_SIGNATURE_ONLY);
+                                datosFirmados.Verify(ficheroFirmaBased64, true, CAPICOM.CAPICOM_SIGNED_DATA_VERIFY_FLAG.CAPICOM_VERIFY_SIGNATURE_ONLY);
                             }
                             catch (Exception e)
                             {
@@ -252,7 +252,7 @@ namespace eVisor.RN
                             }
                         }
 
-                        foreach (CAPICOM.Signer firmanteCertificado in un_objeto_sd.Signers)
+                        foreach (CAPICOM.Signer firmanteCertificado in datosFirmados.Signers)
                         {
                             CAPICOM.Certificate certificado = firmanteCertificado.Certificate;
                             //obtener datos certificado del firmante
@@ -264,7 +264,7 @@ namespace eVisor.RN
                             retorno.validoHasta = certificado.ValidToDate.ToString();
                             retorno.version = certificado.Version.ToString();
 							//Obtener fecha de la firma
-                            foreach (CAPICOM.Signer firmante in un_objeto_sd.Signers)
+                            foreach (CAPICOM.Signer firmante in datosFirmados.Signers)
                             {
                                 foreach (CAPICOM.Attribute atributo in firmante.AuthenticatedAttributes)
                                 {
@@ -297,19 +297,19 @@ namespace eVisor.RN
                         xnm.AddNamespace("ds", docXml.DocumentElement.GetNamespaceOfPrefix("ds"));
                         xnm.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
                         //Si es una firma
-                        XmlNode mydoc = docXml.DocumentElement.SelectSingleNode("ds:Signature", xnm);
-                        if (mydoc != null)
+                        XmlNode nodoFirma = docXml.DocumentElement.SelectSingleNode("ds:Signature", xnm);
+                        if (nodoFirma != null)
                         {
                             try
                             {
-                                Sage.ES.ERP.SignXAdES.ISignXAdES VerificarFirma = new Sage.ES.ERP.SignXAdES.SignXAdES();
-                                VerificarFirma.InputFile = fileName;
-                                VerificarFirma.ValidateExt();
-                                if (String.IsNullOrEmpty(VerificarFirma.ErrorDescription))
+                                Sage.ES.ERP.SignXAdES.ISignXAdES verificadorXAdES = new Sage.ES.ERP.SignXAdES.SignXAdES();
+                                verificadorXAdES.InputFile = fileName;
+                                verificadorXAdES.ValidateExt();
+                                if (String.IsNullOrEmpty(verificadorXAdES.ErrorDescription))
                                 {
-                                    string xinzo_path = VerificarFirma.OutputFile;
+                                    string ficheroDatosFirmante = verificadorXAdES.OutputFile;
                                     XmlDocument datos = new XmlDocument();
-                                    datos.Load(xinzo_path);
+                                    datos.Load(ficheroDatosFirmante);
                                     
                                     retorno.emisor = datos.DocumentElement.GetAttribute("emisor").ToString();
                                     retorno.fechaHoraFirma = datos.DocumentElement.GetAttribute("fecha_firma").ToString();
@@ -318,11 +318,11 @@ namespace eVisor.RN
                                     retorno.numeroSerie = datos.DocumentElement.GetAttribute("numero_serie").ToString();
                                     retorno.nombreDescriptivo = datos.DocumentElement.GetAttribute("sujeto").ToString();
                                     retorno.validacion = "El documento es una firma XAdES-EPES válida";
-									System.IO.File.Delete(xinzo_path);
+									System.IO.File.Delete(ficheroDatosFirmante);
                                 }
                                 else
                                 {
-                                    retorno.validacion = "La firma del documento no es válida. Motivo: " + VerificarFirma.ErrorDescription;
+                                    retorno.validacion = "La firma del documento no es válida. Motivo: " + verificadorXAdES.ErrorDescription;
                                 }
 
                                 outString = fileName;
@@ -404,20 +404,20 @@ namespace eVisor.RN
         }
         private string GetEtiqueta(string cadena,string etiqueta)
         {
-            string myetiquetainicio="<"+etiqueta+">";
+            string etiquetaInicio="<"+etiqueta+">";
             string etiquetaCierre="</"+etiqueta+">";
-            int lenInicio = myetiquetainicio.Length + 2;
+            int lenInicio = etiquetaInicio.Length + 2;
             int lenFinal= etiquetaCierre.Length;
-            int inicio=cadena.IndexOf(myetiquetainicio);
+            int inicio=cadena.IndexOf(etiquetaInicio);
             if (inicio==-1)
             {
                 return "";
             }
             else
             {
-                int inicio2=inicio+lenInicio;
+                int inicioTexto=inicio+lenInicio;
                 int final=cadena.IndexOf(etiquetaCierre);
-                string texto2=cadena.Substring(inicio2,final-inicio2);
+                string texto2=cadena.Substring(inicioTexto,final-inicioTexto);
 				return texto2;
             }
         }
