@@ -54,8 +54,6 @@ namespace eVisor.RN
                 #region firma en formato fit64
                 case ".F64":
                     #region "FIT - F64"
-					docXml = new XmlDocument();
-					docXml.PreserveWhitespace=true;
                     try
                     {
                         AeatFactCtlClass AeatFactCtl = new AeatFactCtlClass();
@@ -100,9 +98,6 @@ namespace eVisor.RN
 				        //crear el documento xml
 				        byte[] bytes=Convert.FromBase64String(ficheroDatosBased64);
 				        byte[] bytesFirma=Convert.FromBase64String(ficheroFirmaBased64);
-				        string textoDocumento= Encoding.Default.GetString(bytes);
-
-				        string nomFichero= Encoding.Default.GetString(bytes);
 				        FileStream fs=File.Create(outString);
 				        fs.Write(bytes,0,bytes.Length);
 				        fs.Close();
@@ -174,8 +169,6 @@ namespace eVisor.RN
                 #region Firma en formato lci
                 case ".LCF":
                     #region "Logic Control - LCF"
-                    docXml = new XmlDocument();
-                    docXml.PreserveWhitespace = true;
                     try
                     {
                         //abrir fichero y leerlo
@@ -293,7 +286,6 @@ namespace eVisor.RN
                         //cargar xml del documento
                         docXml.Load(fileName);
                         xnm = new XmlNamespaceManager(docXml.NameTable);
-                        docXml.DocumentElement.GetNamespaceOfPrefix("ds");
                         xnm.AddNamespace("ds", docXml.DocumentElement.GetNamespaceOfPrefix("ds"));
                         xnm.AddNamespace("ds", "http://www.w3.org/2000/09/xmldsig#");
                         //Si es una firma
@@ -311,12 +303,12 @@ namespace eVisor.RN
                                     XmlDocument datos = new XmlDocument();
                                     datos.Load(ficheroDatosFirmante);
                                     
-                                    retorno.emisor = datos.DocumentElement.GetAttribute("emisor").ToString();
-                                    retorno.fechaHoraFirma = datos.DocumentElement.GetAttribute("fecha_firma").ToString();
-                                    retorno.validoDesde = datos.DocumentElement.GetAttribute("fecha_valido_desde").ToString();
-                                    retorno.validoHasta = datos.DocumentElement.GetAttribute("fecha_valido_hasta").ToString();
-                                    retorno.numeroSerie = datos.DocumentElement.GetAttribute("numero_serie").ToString();
-                                    retorno.nombreDescriptivo = datos.DocumentElement.GetAttribute("sujeto").ToString();
+                                    retorno.emisor = datos.DocumentElement.GetAttribute("emisor");
+                                    retorno.fechaHoraFirma = datos.DocumentElement.GetAttribute("fecha_firma");
+                                    retorno.validoDesde = datos.DocumentElement.GetAttribute("fecha_valido_desde");
+                                    retorno.validoHasta = datos.DocumentElement.GetAttribute("fecha_valido_hasta");
+                                    retorno.numeroSerie = datos.DocumentElement.GetAttribute("numero_serie");
+                                    retorno.nombreDescriptivo = datos.DocumentElement.GetAttribute("sujeto");
                                     retorno.validacion = "El documento es una firma XAdES-EPES válida";
 									System.IO.File.Delete(ficheroDatosFirmante);
                                 }
@@ -387,8 +379,7 @@ namespace eVisor.RN
 			{
 				//Nombre del fichero firmado
 				retorno.nombreFicheroFirmado=Path.GetFileName(outString);
-                FileInfo variable = new FileInfo(outString);
-                retorno.tamañoFicheroFirmado = variable.Length.ToString();
+                retorno.tamañoFicheroFirmado = new FileInfo(outString).Length.ToString();
 			}
                             
             return retorno;
@@ -407,7 +398,6 @@ namespace eVisor.RN
             string etiquetaInicio="<"+etiqueta+">";
             string etiquetaCierre="</"+etiqueta+">";
             int lenInicio = etiquetaInicio.Length + 2;
-            int lenFinal= etiquetaCierre.Length;
             int inicio=cadena.IndexOf(etiquetaInicio);
             if (inicio==-1)
             {
@@ -417,8 +407,7 @@ namespace eVisor.RN
             {
                 int inicioTexto=inicio+lenInicio;
                 int final=cadena.IndexOf(etiquetaCierre);
-                string texto2=cadena.Substring(inicioTexto,final-inicioTexto);
-				return texto2;
+                return cadena.Substring(inicioTexto,final-inicioTexto);
             }
         }
         #endregion
