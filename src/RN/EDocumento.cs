@@ -453,8 +453,7 @@ namespace eVisor.RN
                         numeroFactura = nodoRaiz.SelectSingleNode("default:ID", nameSpaceManager).InnerText;
 
                         XmlNode xmlNode = nodoRaiz.SelectSingleNode("default:InvoiceTypeCode", nameSpaceManager);
-                        string ss = xmlNode.InnerText;
-                        switch (ss)
+                        switch (xmlNode.InnerText)
                         {
                             case "380":
                                 tipoDocumentoOrigen = TipoDocumentoOrigen.FACTURA;
@@ -508,8 +507,7 @@ namespace eVisor.RN
             numeroFactura = nodoRaiz.SelectSingleNode("Invoices/Invoice/InvoiceHeader/InvoiceNumber").InnerText;
             XmlNode xmlNode;
             xmlNode = nodoRaiz.SelectSingleNode("Invoices/Invoice/InvoiceHeader/InvoiceClass");
-            string ss = xmlNode.InnerText;
-            switch (ss)
+            switch (xmlNode.InnerText)
             {
                 case "OO":
                     tipoDocumentoOrigen = TipoDocumentoOrigen.FACTURA;
@@ -590,8 +588,6 @@ namespace eVisor.RN
             {
                 throw new Exception("Error al cargar la plantilla xslt");
             }
-
-            XPathDocument docIn = new XPathDocument(nameFileSigned);
 
             this.nameFileHTML = System.IO.Path.GetTempPath() + System.IO.Path.GetFileNameWithoutExtension(nameFileSigned) + ".html";
             try
