@@ -325,48 +325,48 @@ namespace eVisor.RN
         public void EnviarRespuesta(TipoRespuesta tipoRespuesta, string texto)
         {
             string texto_mail = "";
-            string s, sa, sr;
+            string nombreDocumento, textoAceptado, textoRechazado;
             string conjuncion = "a la";
-            sa = "Aceptada";
-            sr = "Rechazada";
+            textoAceptado = "Aceptada";
+            textoRechazado = "Rechazada";
             switch (tipoDocumentoOrigen)
             {
                 case TipoDocumentoOrigen.FACTURA:
-                    s = "Factura";
+                    nombreDocumento = "Factura";
                     break;
                 case TipoDocumentoOrigen.FACTURA_RECTIFICATIVA:
-                    s = "Factura Rectificativa";
+                    nombreDocumento = "Factura Rectificativa";
                     break;
                 case TipoDocumentoOrigen.ABONO:
-                    s = "Abono";
+                    nombreDocumento = "Abono";
                     conjuncion = "al";
-                    sa = "Aceptado";
-                    sr = "Rechazado";
+                    textoAceptado = "Aceptado";
+                    textoRechazado = "Rechazado";
                     break;
                 case TipoDocumentoOrigen.DOCUMENTO:
-                    s = "Documento";
+                    nombreDocumento = "Documento";
                     conjuncion = "al";
-                    sa = "Aceptado";
-                    sr = "Rechazado";
+                    textoAceptado = "Aceptado";
+                    textoRechazado = "Rechazado";
                     break;
                 default:
-                    s = "Documento";
+                    nombreDocumento = "Documento";
                     conjuncion = "al";
-                    sa = "Aceptado";
-                    sr = "Rechazado";
+                    textoAceptado = "Aceptado";
+                    textoRechazado = "Rechazado";
                     break;
             }
             switch (tipoRespuesta)
             {
                 case TipoRespuesta.Aceptar:
-                    texto_mail = s + " Nº " + numeroFactura + "\n" + sa + " por el cliente " + cliente;
+                    texto_mail = nombreDocumento + " Nº " + numeroFactura + "\n" + textoAceptado + " por el cliente " + cliente;
                     break;
                 case TipoRespuesta.Comentario:
-                    texto_mail = "Comentario respecto " + conjuncion + " " + s + " Nº " + numeroFactura + " del Cliente " + cliente + ":";
+                    texto_mail = "Comentario respecto " + conjuncion + " " + nombreDocumento + " Nº " + numeroFactura + " del Cliente " + cliente + ":";
                     texto_mail += "\n\n" + texto;
                     break;
                 case TipoRespuesta.Rechazar:
-                    texto_mail = s + " Nº " + numeroFactura + "\n" + sr + " por el cliente " + cliente;
+                    texto_mail = nombreDocumento + " Nº " + numeroFactura + "\n" + textoRechazado + " por el cliente " + cliente;
                     texto_mail += "\n\n" + "Causa del rechazo:\n" + texto;
                     break;
             }
@@ -381,7 +381,7 @@ namespace eVisor.RN
             {
                 mapi.AddRecip(eMailRemitente, null, false);
             }
-            if (!mapi.Send("Respuesta " + s + " Nº " + numeroFactura, texto_mail, true))
+            if (!mapi.Send("Respuesta " + nombreDocumento + " Nº " + numeroFactura, texto_mail, true))
             {
                 string strError = mapi.Error();
                 mapi.Logoff();
