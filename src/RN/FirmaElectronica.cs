@@ -273,7 +273,7 @@ namespace eVisor.RN
                     #endregion
                     break;
                 #endregion
-                #region Firmas en formato Xfase
+                #region Firmas en formato XAdES
                 case ".XSIG":
                 case ".XML":
                     #region Xades
